@@ -1,0 +1,11 @@
+using Braroro.Elvovia.TC.Libs.Messaging.DiscoveryService;
+
+namespace Braroro.Calvavia.TC.LCSEngine.Config
+{
+    public class NotificationConfig
+    {
+        public string UseCase { get; set; }
+        public int SituationMessageType { get; set; }
+        public int SituationMessageSubType { get; set; }
+    }
+}
