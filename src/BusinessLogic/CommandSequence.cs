@@ -1,7 +1,6 @@
 using Microsoft.AspNetCore.Mvc;
 using Braroro.Calvavia.TC.LCSEngine.Controllers;
 using Braroro.Calvavia.TC.LCSEngine.Utils;
-using Braroro.Elvovia.TC.Libs.Abstractions.Data;
 using Braroro.Elvovia.TC.Libs.Abstractions.Logging;
 using System.Text.Json;
 

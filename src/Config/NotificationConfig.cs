@@ -1,5 +1,3 @@
-using Braroro.Elvovia.TC.Libs.Messaging.DiscoveryService;
-
 namespace Braroro.Calvavia.TC.LCSEngine.Config
 {
     public class NotificationConfig

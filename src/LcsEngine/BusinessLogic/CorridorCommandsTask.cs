@@ -14,7 +14,6 @@ using Braroro.Elvovia.TC.Libs.Abstractions.ServiceHosting;
 using Braroro.Elvovia.TC.Libs.DataLayer.LCSEngine;
 using Braroro.Elvovia.TC.Libs.DataModels;
 using Braroro.Elvovia.TC.Libs.Messaging;
-using Braroro.Elvovia.TC.Libs.Messaging.Envelopes;
 using Braroro.Elvovia.TC.LCSEngine.Config;
 using Braroro.Elvovia.Libs.Serialization;
 

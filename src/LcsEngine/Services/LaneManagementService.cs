@@ -1367,7 +1367,7 @@ namespace Braroro.Calvavia.TC.LCSEngine.Services
 
                     if (_downPanel != null)
                     {
-                        if (_downPanel.Lcs.Groups.All(g => g.Modules.All(m => m.ImgTag == LaneTag.BLANK))
+                        if (!_downPanel.Lcs.Groups.All(g => g.Modules.All(m => m.ImgTag == LaneTag.BLANK))
                             && _downPanel.Snapshot != null
                             && !FaultManagementTask.ScenarioMatrixCaseZeroStorage.Contains(_downPanel.Lcs.Id)
                             && !FaultManagementTask.SettedFaultPanel.Contains(_downPanel.Lcs.Id)

@@ -12,7 +12,6 @@ using Braroro.Elvovia.TC.Libs.Abstractions.Logging;
 using Braroro.Elvovia.TC.Libs.DataLayer.LCSEngine;
 using Braroro.Elvovia.TC.Libs.Hosting.AspNetCore;
 using Braroro.Calvavia.TC.LCSEngine.Tasks;
-using TC.LCS.Adapters.Models;
 using Braroro.Calvavia.TC.LCSEngine.Services;
 using Braroro.Elvovia.TC.Libs.Abstractions;
 using Braroro.Elvovia.Libs.DependencyInjection;

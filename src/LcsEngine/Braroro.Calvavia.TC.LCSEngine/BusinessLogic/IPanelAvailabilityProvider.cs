@@ -1,0 +1,7 @@
+namespace Braroro.Calvavia.TC.LCSEngine.BusinessLogic
+{
+    public interface IPanelAvailabilityProvider
+    {
+        IsPanelAvailableResult PanelAvailableStatus(string panelGuid);
+    }
+}

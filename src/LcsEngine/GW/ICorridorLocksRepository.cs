@@ -1,0 +1,4 @@
+public interface ICorridorLocksRepository
+{
+    object GetCorridorLock(int corridorId);
+}

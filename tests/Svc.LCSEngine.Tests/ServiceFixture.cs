@@ -1,0 +1,108 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net.Http;
+using System.Threading.Tasks;
+using Braroro.Calvavia.TC.LCSEngine;
+using Braroro.Calvavia.TC.LCSEngine.Tasks;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.Extensions.Configuration;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace Svc.LCSEngine.Tests
+{
+    /// <summary>
+    /// The service as Program.Main starts it (DependencyFactory, appsettings.json), on a working copy of the seed,
+    /// with the Omnia/Empath stand-in server on a free loopback port. Timers are pushed out: tests run the tasks themselves.
+    /// </summary>
+    public sealed class ServiceFixture : IDisposable
+    {
+        public const int StreetId = -2147483642;
+
+        private static readonly string repositoryRoot = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../.."));
+        private readonly string seedFile = Path.Combine(repositoryRoot, "stubs/data/mistic-seed.json");
+        private readonly WebApplication standInServer;
+
+        public ServiceFixture()
+        {
+            this.DataFile = Path.Combine(Path.GetTempPath(), $"lcsengine-tests-{Guid.NewGuid():N}", "mistic.json");
+            this.standInServer = StandInServer.StandInServer.Create(new[]
+            {
+                "--contentRoot", Path.Combine(repositoryRoot, "stubs/StandInServer"), "--urls", "http://127.0.0.1:0", "--Mistic:DataFile", this.DataFile
+            });
+            this.standInServer.StartAsync().Wait();
+            var standInUrl = this.standInServer.Urls.First();
+
+            // Program.Main takes no arguments, so the content root (src/, with appsettings.json) comes from the environment.
+            Environment.SetEnvironmentVariable("ASPNETCORE_CONTENTROOT", Path.Combine(repositoryRoot, "src"));
+            this.Factory = new WebApplicationFactory<DependencyFactory>().WithWebHostBuilder(builder =>
+                builder.ConfigureAppConfiguration((_, configuration) => configuration.AddInMemoryCollection(new Dictionary<string, string>
+                {
+                    ["Mistic:DataFile"] = this.DataFile,
+                    ["LCSEngine:OmniaWsEndpoint"] = standInUrl + "/omnia",
+                    ["LCSEngine:EmpathUri"] = standInUrl + "/empath/",
+                    ["LCSEngine:Timer:DueTime"] = "01:00:00",
+                    ["FaultManagementTask:Timer:DueTime"] = "01:00:00"
+                })));
+            this.Client = this.Factory.CreateClient();
+        }
+
+        public string DataFile { get; }
+
+        public WebApplicationFactory<DependencyFactory> Factory { get; }
+
+        public HttpClient Client { get; }
+
+        /// <summary>
+        /// Back to the seed: no scenario, every panel up, nothing kept by the fault management.
+        /// </summary>
+        public void Reset()
+        {
+            File.Copy(this.seedFile, this.DataFile, true);
+            FaultManagementTask.ScenarioMatrixStorageDownPanel.Clear();
+            FaultManagementTask.ScenarioMatrixCaseZeroStorage.Clear();
+        }
+
+        /// <summary>
+        /// Puts panels down (status 2) as a user does, by editing the working file.
+        /// </summary>
+        public void PutPanelsDown(params int[] panelIds)
+        {
+            var data = JObject.Parse(File.ReadAllText(this.DataFile));
+            foreach (var status in data["DiagnosticStatuses"].Where(s => panelIds.Any(id => ((string)s["AssociatedAsset"]).EndsWith(id.ToString()))))
+            {
+                status["Status"] = 2;
+            }
+
+            File.WriteAllText(this.DataFile, data.ToString());
+        }
+
+        public static string PanelGuid(int panelId) => $"3f2a1c10-5b6e-4d7a-9c01-a1b2c3d4e{panelId}";
+
+        public async Task<string> SetScenario(string modulesPanel)
+        {
+            var response = await this.Client.PostAsync("/LCS/SetScenario", new FormUrlEncodedContent(new Dictionary<string, string>
+            {
+                ["streetId"] = StreetId.ToString(),
+                ["ModulesPanel"] = modulesPanel
+            }));
+            return await response.Content.ReadAsStringAsync();
+        }
+
+        public void Dispose()
+        {
+            this.Factory.Dispose();
+            this.standInServer.DisposeAsync().AsTask().Wait();
+        }
+    }
+
+    [CollectionDefinition(Name)]
+    public class ServiceCollection : ICollectionFixture<ServiceFixture>
+    {
+        public const string Name = "service";
+    }
+}
