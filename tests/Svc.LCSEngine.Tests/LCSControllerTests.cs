@@ -97,8 +97,7 @@ namespace Svc.LCSEngine.Tests
         {
             await this.fixture.SetScenario(LeftClosureOn102);
 
-            var tags = await GetJson($"/LCS/GetModulesTagByStreet?streetId={ServiceFixture.StreetId}");
-            Assert.Equal("LC_RED_CROSS", (string)tags.Single(t => (int)t["moduleId"] == 1021)["imgTag"]);
+            Assert.Equal("LC_RED_CROSS", (await this.fixture.ModuleTags())[1021]);
         }
 
         [Fact]
@@ -141,7 +140,7 @@ namespace Svc.LCSEngine.Tests
             await this.fixture.SetScenario(LeftClosureOn102);
 
             Assert.True((bool)await GetJson("/LCS/DeleteScenario?scenarioId=1"));
-            Assert.Empty(await GetJson($"/LCS/GetModulesTagByStreet?streetId={ServiceFixture.StreetId}"));
+            Assert.Empty(await this.fixture.ModuleTags());
             Assert.False((bool)await GetJson("/LCS/DeleteScenario?scenarioId=1"));
         }
 
@@ -171,7 +170,7 @@ namespace Svc.LCSEngine.Tests
             var form = new Dictionary<string, string> { ["StreetId"] = ServiceFixture.StreetId.ToString() };
             Assert.Equal(HttpStatusCode.BadRequest, (await PostForm("/LCS/ProposalScenario", form)).StatusCode);
 
-            this.fixture.PutPanelsDown(101, 104);
+            this.fixture.SetPanelsStatus(2, 101, 104);
             form["ModulesPanel"] = LeftClosureOn102;
             var response = await PostForm("/LCS/ProposalScenario", form);
 
@@ -182,7 +181,7 @@ namespace Svc.LCSEngine.Tests
         [Fact]
         public async Task ProposalScenario_WorksAroundOneDownPanel()
         {
-            this.fixture.PutPanelsDown(102);
+            this.fixture.SetPanelsStatus(2, 102);
 
             var response = await PostForm("/LCS/ProposalScenario", new Dictionary<string, string>
             {
@@ -208,28 +207,19 @@ namespace Svc.LCSEngine.Tests
             Assert.Contains("Error searching for closest LCS", await noPanel.Content.ReadAsStringAsync());
         }
 
-        private Task<HttpResponseMessage> PostSpeed(int panelId, params int[] speeds)
-        {
-            var activations = string.Join(",", speeds.Select(s =>
-                $"{{\"CommandType\":\"SPEED_CONTROL\",\"StartTime\":\"2026-01-01T00:00:00Z\",\"StopTime\":\"2026-01-01T01:00:00Z\",\"CommandParameters\":[{{\"Parameter\":\"SPEED\",\"Value\":\"{s}\"}}]}}"));
-            return this.fixture.Client.PostAsync($"/LCS/{ServiceFixture.PanelGuid(panelId)}/CommandActivations",
-                new StringContent($"{{\"CommandActivations\":[{activations}]}}", Encoding.UTF8, "application/json"));
-        }
-
         [Fact]
         public async Task SpeedCommands_ForEveryPanel_AreSmoothedIntoAScenarioByTheTestRun()
         {
             foreach (var panelId in new[] { 101, 103, 104 })
             {
-                Assert.Equal(HttpStatusCode.OK, (await PostSpeed(panelId, 120)).StatusCode);
+                Assert.Equal(HttpStatusCode.OK, (await this.fixture.PostSpeed(panelId, 120)).StatusCode);
             }
 
-            Assert.Equal(HttpStatusCode.OK, (await PostSpeed(102, 60)).StatusCode);
+            Assert.Equal(HttpStatusCode.OK, (await this.fixture.PostSpeed(102, 60)).StatusCode);
             Assert.Equal(HttpStatusCode.OK, (await this.fixture.Client.GetAsync("/LCS/Test?start=true")).StatusCode);
 
-            var tags = await GetJson($"/LCS/GetModulesTagByStreet?streetId={ServiceFixture.StreetId}");
-            string Tag(int moduleId) => (string)tags.Single(t => (int)t["moduleId"] == moduleId)["imgTag"];
-            Assert.Equal(new[] { "LIMIT_120", "LIMIT_60", "LIMIT_80", "LIMIT_100" }, new[] { Tag(1011), Tag(1021), Tag(1031), Tag(1041) });
+            var tags = await this.fixture.ModuleTags();
+            Assert.Equal(new[] { "LIMIT_120", "LIMIT_60", "LIMIT_80", "LIMIT_100" }, new[] { tags[1011], tags[1021], tags[1031], tags[1041] });
             Assert.Empty(this.fixture.Factory.Services.GetRequiredService<ICorridorCommandRepository>().GetAll());
         }
 
@@ -240,7 +230,7 @@ namespace Svc.LCSEngine.Tests
                 new StringContent("{\"CommandActivations\":[]}", Encoding.UTF8, "application/json"));
             Assert.Contains("Panel not found", await unknown.Content.ReadAsStringAsync());
 
-            var twice = await PostSpeed(102, 60, 80);
+            var twice = await this.fixture.PostSpeed(102, 60, 80);
             Assert.Equal(HttpStatusCode.InternalServerError, twice.StatusCode);
             Assert.Contains("Only one command is possible to activate", await twice.Content.ReadAsStringAsync());
         }

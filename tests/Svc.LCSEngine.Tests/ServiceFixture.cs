@@ -3,13 +3,16 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
+using System.Text;
 using System.Threading.Tasks;
 using Braroro.Calvavia.TC.LCSEngine;
 using Braroro.Calvavia.TC.LCSEngine.Tasks;
+using Braroro.Elvovia.TC.Libs.DataLayer.Mistic;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -62,23 +65,49 @@ namespace Svc.LCSEngine.Tests
         /// </summary>
         public void Reset()
         {
-            File.Copy(this.seedFile, this.DataFile, true);
+            var seed = JObject.Parse(File.ReadAllText(this.seedFile));
+            this.EditData(data =>
+            {
+                data.RemoveAll();
+                data.Merge(seed);
+            });
             FaultManagementTask.ScenarioMatrixStorageDownPanel.Clear();
             FaultManagementTask.ScenarioMatrixCaseZeroStorage.Clear();
         }
 
         /// <summary>
-        /// Puts panels down (status 2) as a user does, by editing the working file.
+        /// Puts panels down (status 2) or up (status 1) as a user does, by editing the working file.
         /// </summary>
-        public void PutPanelsDown(params int[] panelIds)
+        public void SetPanelsStatus(int status, params int[] panelIds)
         {
-            var data = JObject.Parse(File.ReadAllText(this.DataFile));
-            foreach (var status in data["DiagnosticStatuses"].Where(s => panelIds.Any(id => ((string)s["AssociatedAsset"]).EndsWith(id.ToString()))))
+            this.EditData(data =>
             {
-                status["Status"] = 2;
-            }
+                foreach (var diagnostic in data["DiagnosticStatuses"].Where(s => panelIds.Any(id => ((string)s["AssociatedAsset"]).EndsWith(id.ToString()))))
+                {
+                    diagnostic["Status"] = status;
+                }
+            });
+        }
 
-            File.WriteAllText(this.DataFile, data.ToString());
+        /// <summary>
+        /// Edits the working file under the lock of the database stand-in, so that no read of the service sees half of it.
+        /// </summary>
+        private void EditData(Action<JObject> edit)
+        {
+            this.Factory.Services.GetRequiredService<MisticDatabase>().Update(data =>
+            {
+                edit(data);
+                return data;
+            });
+        }
+
+        /// <summary>
+        /// The tag of each module in the corridor's current scenario, as the service answers it.
+        /// </summary>
+        public async Task<Dictionary<int, string>> ModuleTags()
+        {
+            var tags = JArray.Parse(await this.Client.GetStringAsync($"/LCS/GetModulesTagByStreet?streetId={StreetId}"));
+            return tags.ToDictionary(t => (int)t["moduleId"], t => (string)t["imgTag"]);
         }
 
         public static string PanelGuid(int panelId) => $"3f2a1c10-5b6e-4d7a-9c01-a1b2c3d4e{panelId}";
@@ -91,6 +120,17 @@ namespace Svc.LCSEngine.Tests
                 ["ModulesPanel"] = modulesPanel
             }));
             return await response.Content.ReadAsStringAsync();
+        }
+
+        /// <summary>
+        /// Posts SPEED_CONTROL commands for a panel, as a client of CommandActivations does.
+        /// </summary>
+        public Task<HttpResponseMessage> PostSpeed(int panelId, params int[] speeds)
+        {
+            var activations = string.Join(",", speeds.Select(s =>
+                $"{{\"CommandType\":\"SPEED_CONTROL\",\"StartTime\":\"2026-01-01T00:00:00Z\",\"StopTime\":\"2026-01-01T01:00:00Z\",\"CommandParameters\":[{{\"Parameter\":\"SPEED\",\"Value\":\"{s}\"}}]}}"));
+            return this.Client.PostAsync($"/LCS/{PanelGuid(panelId)}/CommandActivations",
+                new StringContent($"{{\"CommandActivations\":[{activations}]}}", Encoding.UTF8, "application/json"));
         }
 
         public void Dispose()
