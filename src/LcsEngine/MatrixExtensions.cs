@@ -8,7 +8,7 @@ public static class MatrixExtensions
     {
         if (a.Count != b.Count) return false;
 
-        var check = false;
+        var check = true;
 
         var aOrdered=a.OrderBy(x=>x.panel.Lcs.Guid).ToList();
         var bOrdered=b.OrderBy(x=>x.panel.Lcs.Guid).ToList();

@@ -38,6 +38,7 @@ namespace Svc.LCSEngine.Tests
         [InlineData("102:60", "104:100,103:80,102:60")]
         [InlineData("103:80", "104:100,103:80")]
         [InlineData("103:100", "103:100")]
+        [InlineData("101:60", "103:100,102:80,101:60")]
         [InlineData("104:60,103:100,102:60", "104:60,103:60,102:60")]
         public void Smooth_StepsTheSpeedsUpstream(string commands, string smoothed)
         {

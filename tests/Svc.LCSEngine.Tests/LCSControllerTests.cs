@@ -6,6 +6,7 @@ using System.Text;
 using System.Threading.Tasks;
 using Braroro.Calvavia.TC.LCSEngine.BusinessLogic;
 using Braroro.Calvavia.TC.LCSEngine.Tasks;
+using Braroro.Elvovia.TC.LCSEngine.Config;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Newtonsoft.Json.Linq;
@@ -176,6 +177,28 @@ namespace Svc.LCSEngine.Tests
 
             Assert.Equal(HttpStatusCode.InternalServerError, response.StatusCode);
             Assert.Contains("Two or more devices are currently not available", await response.Content.ReadAsStringAsync());
+        }
+
+        [Fact]
+        public async Task ProposalScenario_IsMadeWhenOmniaAnswersAnError()
+        {
+            var config = (LCSEngineConfig)this.fixture.Factory.Services.GetRequiredService<ILCSEngineConfig>();
+            var omnia = config.OmniaWsEndpoint;
+            config.OmniaWsEndpoint = omnia + "/missing";
+            try
+            {
+                var response = await PostForm("/LCS/ProposalScenario", new Dictionary<string, string>
+                {
+                    ["StreetId"] = ServiceFixture.StreetId.ToString(),
+                    ["ModulesPanel"] = LeftClosureOn102
+                });
+
+                Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+            }
+            finally
+            {
+                config.OmniaWsEndpoint = omnia;
+            }
         }
 
         [Fact]

@@ -76,6 +76,12 @@ namespace Svc.LCSEngine.Tests
             Assert.Equal(LaneTag.LC_YELLOW_RIGHT_ARROW, Tags(left)[1032]);
             Assert.Equal(LaneTag.LC_YELLOW_RIGHT_ARROW, Tags(left)[1041]);
 
+            // panel 102 with two lanes only: the closure of 101 still goes on upstream
+            var narrower = Matrix((1011, LaneTag.LC_RED_CROSS), (1012, LaneTag.LC_RED_CROSS), (1013, LaneTag.LC_RED_CROSS));
+            narrower[1].Item3.RemoveAt(2);
+            this.service.ApplyLeftClosure(narrower);
+            Assert.Equal(LaneTag.LC_YELLOW_RIGHT_ARROW, Tags(narrower)[1032]);
+
             var right = Matrix((1023, LaneTag.LC_RED_CROSS));
             this.service.ApplyRightClosure(right);
             Assert.Equal(LaneTag.LC_YELLOW_LEFT_ARROW, Tags(right)[1033]);
@@ -105,6 +111,13 @@ namespace Svc.LCSEngine.Tests
 
             Assert.Equal(LaneTag.LC_RED_CROSS, Tags(matrix)[1022]);
             Assert.Equal(LaneTag.LC_YELLOW_LEFT_ARROW, Tags(matrix)[1012]);
+
+            // a special closure, kept through the merge, is skipped
+            var special = Matrix((1032, LaneTag.LC_RED_CROSS), (1033, LaneTag.LC_RED_CROSS), (1022, LaneTag.LC_YELLOW_LEFT_ARROW));
+            special[2].Item3[1].IsSpecialClosure = true;
+            var merged = this.service.MergeMatrices(special, Matrix());
+            this.service.VerifyDownstreamPanel(merged);
+            Assert.Equal(LaneTag.LC_YELLOW_LEFT_ARROW, Tags(merged)[1022]);
         }
 
         [Fact]

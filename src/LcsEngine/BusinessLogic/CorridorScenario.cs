@@ -39,7 +39,7 @@ namespace Braroro.Calvavia.TC.LCSEngine.BusinessLogic
 
         public override int GetHashCode()
         {
-            return HashCode.Combine(ModulePanels, PanelIds, CorridorId);
+            return HashCode.Combine(CorridorId);
         }
     }
 }

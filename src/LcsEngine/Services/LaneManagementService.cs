@@ -34,7 +34,7 @@ namespace Braroro.Calvavia.TC.LCSEngine.Services
         private readonly IFaultManagementConfig faultManagementConfig;
 
         private int? sleepCheckScenarioQueue;
-        private Dictionary<long, Task> taskDeleteScenarioList = new Dictionary<long, Task>();
+        private ConcurrentDictionary<long, Task> taskDeleteScenarioList = new ConcurrentDictionary<long, Task>();
 
         private readonly object _lock = new object();
 
@@ -59,7 +59,7 @@ namespace Braroro.Calvavia.TC.LCSEngine.Services
         {
             if (prevScenarioId != null && newScenarioId != null && !taskDeleteScenarioList.ContainsKey((long)prevScenarioId))
             {
-                taskDeleteScenarioList.Add((long)prevScenarioId, Task.Factory.StartNew(() => StartCheckForDeleteQueue((int)prevScenarioId, (int)newScenarioId)));
+                taskDeleteScenarioList.TryAdd((long)prevScenarioId, Task.Factory.StartNew(() => StartCheckForDeleteQueue((int)prevScenarioId, (int)newScenarioId)));
             }
             else
             {
@@ -88,7 +88,7 @@ namespace Braroro.Calvavia.TC.LCSEngine.Services
                 Logger.Error($"Cannot delete scenario {prevScenarioId} - no new message for the new scenario {newScenarioId}");
             }
 
-            taskDeleteScenarioList.Remove(prevScenarioId);
+            taskDeleteScenarioList.TryRemove(prevScenarioId, out _);
         }
 
         private int GetSleepCheckScenarioQueue()
@@ -622,13 +622,13 @@ namespace Braroro.Calvavia.TC.LCSEngine.Services
 
         public int? GetScenarioId(int streetId)
         {
-            var corridors = JsonConvert.DeserializeObject<List<ScenarioDto>>(GetCurrentData(streetId).Result);
+            var corridors = JsonConvert.DeserializeObject<List<ScenarioDto>>(GetCurrentData(streetId).Result ?? "[]");
             return corridors.Where(s => s.Scenario != null).FirstOrDefault()?.Scenario;
         }
 
         public List<ScenarioDto> GetCurrentDataObj(int streetId)
         {
-            return JsonConvert.DeserializeObject<List<ScenarioDto>>(GetCurrentData(streetId).Result);
+            return JsonConvert.DeserializeObject<List<ScenarioDto>>(GetCurrentData(streetId).Result ?? "[]");
         }
 
         public List<(string, Panel, List<Module>)> GenerateMatrixFromCurrentScenario(int streetId)
@@ -662,7 +662,7 @@ namespace Braroro.Calvavia.TC.LCSEngine.Services
         {
             Logger.Info($"Generating matrix from current scenario for street {streetId}");
             var matrix = CreateMatrixFromConfig(streetId);
-            var curr = JsonConvert.DeserializeObject<List<ScenarioDto>>(await GetCurrentData(streetId));
+            var curr = JsonConvert.DeserializeObject<List<ScenarioDto>>(await GetCurrentData(streetId) ?? "[]");
             foreach (var (panelName, panelObject, modules) in matrix)
             {
                 var currScenario = curr.FirstOrDefault(s => s.PanelId == panelObject.Lcs.Id);
@@ -714,6 +714,9 @@ namespace Braroro.Calvavia.TC.LCSEngine.Services
 
                             var currM = panel.Item3[j];
                             var nextM = j < panel.Item3.Count - 1 ? panel.Item3[j + 1] : null;
+                            if (j >= matrix[copy + 1].Item3.Count)
+                                continue;
+
                             var currPanelM = matrix[copy + 1].Item3[j];
 
                             if (nextM != null && nextM.ImgTag == LaneTag.LC_RED_CROSS)
@@ -898,7 +901,15 @@ namespace Braroro.Calvavia.TC.LCSEngine.Services
                     var mergedModule = new Module
                     {
                         ModuleId = baseModule.ModuleId,
-                        ImgTag = mergedTag
+                        Type = baseModule.Type,
+                        Position = baseModule.Position,
+                        Tag = baseModule.Tag,
+                        ImgTag = mergedTag,
+                        IsDivergence = baseModule.IsDivergence,
+                        IsSpecialClosure = baseModule.IsSpecialClosure,
+                        Destination = baseModule.Destination,
+                        Divergence = baseModule.Divergence,
+                        IsDestionationDivergence = baseModule.IsDestionationDivergence
                     };
 
                     mergedModules.Add(mergedModule);
@@ -1267,7 +1278,7 @@ namespace Braroro.Calvavia.TC.LCSEngine.Services
             {
                 result.Add((_upPanel.Lcs.Name, _upPanel,
                     _upPanel.Lcs.Groups.SelectMany<Group, Module>(g => g.Modules).ToList()));
-                index = result.FindIndex((panel) => panel.Item2.Lcs.Id == _upPanel.Lcs.Id);
+                index = result.FindLastIndex((panel) => panel.Item2.Lcs.Id == _upPanel.Lcs.Id);
             }
 
             if (index + 1 >= result.Count)
@@ -1385,7 +1396,7 @@ namespace Braroro.Calvavia.TC.LCSEngine.Services
                             if (leftShiftedResult.closures <= 0 &&
                                 !leftShiftedResult.finalMatrix.Any(p => p.Item3.Any(m =>
                                     m.ImgTag == LaneTag.LC_YELLOW_LEFT_ARROW || m.ImgTag == LaneTag.LC_YELLOW_RIGHT_ARROW)))
-                                break;
+                                continue;
 
                             HandleSpecialClosures(leftShiftedResult.finalMatrix);
                             if (leftShiftedResult.closures > 0)
@@ -1448,7 +1459,7 @@ namespace Braroro.Calvavia.TC.LCSEngine.Services
                     }
 
                     if (_downPanels.Any())
-                        break;
+                        continue;
 
                     if (FaultManagementTask.ScenarioMatrixStorageDownPanel.Any(dict => dict.ContainsKey(corridor)))
                     {
@@ -1486,7 +1497,7 @@ namespace Braroro.Calvavia.TC.LCSEngine.Services
                     }
 
                     if (FaultManagementTask.ScenarioMatrixCaseZeroStorage.Count != 1)
-                        break;
+                        continue;
 
                     var streetId = corridor;
                     var matrix = GenerateMatrixFromCurrentScenario(streetId);

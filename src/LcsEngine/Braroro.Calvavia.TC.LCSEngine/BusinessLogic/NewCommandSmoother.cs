@@ -66,7 +66,7 @@ namespace Braroro.Calvavia.TC.LCSEngine.BusinessLogic
             {
                 needSmotihing = true;
 
-                for (var i = 1; i < result_speeds.Length - 1; i++)
+                for (var i = 1; i < result_speeds.Length; i++)
                 {
                     if (result_speeds[i] != null)
                     {

@@ -122,7 +122,8 @@ namespace Braroro.Calvavia.TC.LCSEngine.Controllers
             {
                 Logger.Debug($"Received command {JsonSerializer.Serialize(commandActivationsContainer.CommandActivations[0])}");
 
-                var speed = int.Parse(commandActivationsContainer.CommandActivations[0].CommandParameters.FirstOrDefault(p => p.Parameter.Equals("SPEED")).Value);
+                if (!int.TryParse(commandActivationsContainer.CommandActivations[0].CommandParameters?.FirstOrDefault(p => p.Parameter.Equals("SPEED"))?.Value, out var speed))
+                    return Problem($"No numeric SPEED parameter in the command");
 
                 corridorCommandRepository.Add(new CorridorCommand
                 {

@@ -38,7 +38,7 @@ namespace Braroro.Calvavia.TC.LCSEngine.BusinessLogic
 
                     var matrix = this.laneManagementService.GenerateMatrixFromCurrentDataAsync(corridorId).Result;
                     var currentData = this.laneManagementService.GetCurrentData(corridorId).Result;
-                    var scenario = JsonConvert.DeserializeObject<List<ScenarioDto>>(currentData).Where(s => s.Scenario != null).FirstOrDefault()?.Scenario;
+                    var scenario = JsonConvert.DeserializeObject<List<ScenarioDto>>(currentData ?? "[]").Where(s => s.Scenario != null).FirstOrDefault()?.Scenario;
                     if (scenario == null)
                     {
                         continue;
@@ -104,7 +104,7 @@ namespace Braroro.Calvavia.TC.LCSEngine.BusinessLogic
             {
                 var currentData = this.laneManagementService.GetCurrentData(corridorId).Result;
 
-                var scenario = JsonConvert.DeserializeObject<List<ScenarioDto>>(currentData).Where(s => s.Scenario != null).FirstOrDefault()?.Scenario;
+                var scenario = JsonConvert.DeserializeObject<List<ScenarioDto>>(currentData ?? "[]").Where(s => s.Scenario != null).FirstOrDefault()?.Scenario;
                 if (scenario == null)
                 {
                     continue;
