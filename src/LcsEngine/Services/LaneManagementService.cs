@@ -622,7 +622,7 @@ namespace Braroro.Calvavia.TC.LCSEngine.Services
 
         public int? GetScenarioId(int streetId)
         {
-            var corridors = JsonConvert.DeserializeObject<List<ScenarioDto>>(GetCurrentData(streetId).Result ?? "[]");
+            var corridors = GetCurrentDataObj(streetId);
             return corridors.Where(s => s.Scenario != null).FirstOrDefault()?.Scenario;
         }
 

@@ -6,7 +6,6 @@ namespace Braroro.Calvavia.TC.LCSEngine.BusinessLogic
     using global::Braroro.Elvovia.TC.Libs.DataLayer.LCSEngine;
     using global::Braroro.Elvovia.TC.Libs.StatusMap;
     using global::Braroro.Calvavia.TC.LCSEngine.Dto.LaneManagement;
-    using Newtonsoft.Json;
     using System;
     using System.Collections.Generic;
     using System.Linq;
@@ -37,8 +36,7 @@ namespace Braroro.Calvavia.TC.LCSEngine.BusinessLogic
                     this.laneManagementService.CreateMatrixFromConfig(corridorId);
 
                     var matrix = this.laneManagementService.GenerateMatrixFromCurrentDataAsync(corridorId).Result;
-                    var currentData = this.laneManagementService.GetCurrentData(corridorId).Result;
-                    var scenario = JsonConvert.DeserializeObject<List<ScenarioDto>>(currentData ?? "[]").Where(s => s.Scenario != null).FirstOrDefault()?.Scenario;
+                    var scenario = this.laneManagementService.GetScenarioId(corridorId);
                     if (scenario == null)
                     {
                         continue;
@@ -102,9 +100,7 @@ namespace Braroro.Calvavia.TC.LCSEngine.BusinessLogic
             var speedReductions = new List<SpeedReductionSituationInfo>();
             foreach (var corridorId in corridors)
             {
-                var currentData = this.laneManagementService.GetCurrentData(corridorId).Result;
-
-                var scenario = JsonConvert.DeserializeObject<List<ScenarioDto>>(currentData ?? "[]").Where(s => s.Scenario != null).FirstOrDefault()?.Scenario;
+                var scenario = this.laneManagementService.GetScenarioId(corridorId);
                 if (scenario == null)
                 {
                     continue;
