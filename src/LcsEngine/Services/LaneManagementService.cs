@@ -80,7 +80,7 @@ namespace Braroro.Calvavia.TC.LCSEngine.Services
 
             if ((DateTime.Now - tempDate).TotalMinutes < 10)
             {
-                lcsAgent.DeleteScenario((long)prevScenarioId);
+                lcsAgent.DeleteScenario(prevScenarioId);
                 Logger.Debug($"Scenario {prevScenarioId} deleted");
             }
             else
@@ -1086,8 +1086,7 @@ namespace Braroro.Calvavia.TC.LCSEngine.Services
                 (string panelName, Panel panelObject, List<Module> modules) panelToSearch = default;
                 if (panelId != null)
                 {
-                    panelToSearch = matrix.Select(p => p).ToList()
-                        .FirstOrDefault(p => p.Item2.Lcs.Id == panelId);
+                    panelToSearch = matrix.FirstOrDefault(p => p.Item2.Lcs.Id == panelId);
 
                     var (panelName, panelObject, modules) = panelToSearch;
 
@@ -1186,10 +1185,9 @@ namespace Braroro.Calvavia.TC.LCSEngine.Services
         public List<Module> ExtractAllModulesFromMatrix(List<(string, Panel, List<Module>)> matrix)
         {
             var modulesList = new List<Module>();
-            foreach (var array in matrix)
+            foreach (var row in matrix)
             {
-                var modules = array.Item3;
-                modulesList.AddRange(modules);
+                modulesList.AddRange(row.Item3);
             }
 
             return modulesList;
@@ -1251,7 +1249,7 @@ namespace Braroro.Calvavia.TC.LCSEngine.Services
 
             var panelToSet = result[index];
             var previousPanel = result[index + 1];
-            var panelToCopyModules = _downPanel.Lcs.Groups.SelectMany<Group, Module>(g => g.Modules).ToList();
+            var panelToCopyModules = _downPanel.Lcs.Groups.SelectMany(g => g.Modules).ToList();
             var previosPanelModules = previousPanel.Item3;
             var maxModulesToCopy = Math.Min(panelToCopyModules.Count, previosPanelModules.Count);
             for (int i = 0; i < maxModulesToCopy; i++)
@@ -1277,7 +1275,7 @@ namespace Braroro.Calvavia.TC.LCSEngine.Services
             if (index == -1 || index == 0)
             {
                 result.Add((_upPanel.Lcs.Name, _upPanel,
-                    _upPanel.Lcs.Groups.SelectMany<Group, Module>(g => g.Modules).ToList()));
+                    _upPanel.Lcs.Groups.SelectMany(g => g.Modules).ToList()));
                 index = result.FindLastIndex((panel) => panel.Item2.Lcs.Id == _upPanel.Lcs.Id);
             }
 
@@ -1288,7 +1286,7 @@ namespace Braroro.Calvavia.TC.LCSEngine.Services
 
             var panelToSet = result[index];
             var nextPanel = result[index - 1];
-            var panelToCopyModules = panelToSet.Item2.Lcs.Groups.SelectMany<Group, Module>(g => g.Modules).ToList();
+            var panelToCopyModules = panelToSet.Item2.Lcs.Groups.SelectMany(g => g.Modules).ToList();
             var previosPanelModules = nextPanel.Item3;
             var maxModulesToCopy = Math.Min(panelToCopyModules.Count, previosPanelModules.Count);
             for (int i = 0; i < maxModulesToCopy; i++)
@@ -1330,7 +1328,7 @@ namespace Braroro.Calvavia.TC.LCSEngine.Services
             return laneManagementAgent.GetCorridors();
         }
 
-        public void HandleFaultManagement(out Braroro.Elvovia.TC.Libs.DataLayer.LCSEngine.SetScenarioResultDto setScenarioResultDto, out List<Panel> _downPanels)
+        public void HandleFaultManagement(out SetScenarioResultDto setScenarioResultDto, out List<Panel> _downPanels)
         {
             var corridors = GetCorridors();
             setScenarioResultDto = null;
@@ -1404,10 +1402,7 @@ namespace Braroro.Calvavia.TC.LCSEngine.Services
                             PrintMatrix(leftShiftedResult.finalMatrix);
                             Console.WriteLine("---------------------------------------------------------");
 
-                            var closestLcsList = leftShiftedResult.finalMatrix;
-
-                            var downMatrix = closestLcsList;
-                            var mergedMatrix = MergeMatrices(downMatrix, matrixCurrent);
+                            var mergedMatrix = MergeMatrices(leftShiftedResult.finalMatrix, matrixCurrent);
                             PrintMatrix(mergedMatrix);
                             Console.WriteLine("-----------------------------------------------------");
                             VerifyDownstreamPanel(mergedMatrix);
@@ -1433,8 +1428,8 @@ namespace Braroro.Calvavia.TC.LCSEngine.Services
                                 }));
                             });
 
-                            Braroro.Elvovia.TC.Libs.DataLayer.LCSEngine.SetScenarioResultDto setScenario 
-                                = lcsAgent.SetScenario((int?)istId, panelList,
+                            SetScenarioResultDto setScenario 
+                                = lcsAgent.SetScenario(istId, panelList,
                                     modulePanelList);
                             if (setScenario.ResMessage == "OK")
                             {
@@ -1602,8 +1597,7 @@ namespace Braroro.Calvavia.TC.LCSEngine.Services
                         PrintMatrix(leftShiftedResult.finalMatrix);
                         Console.WriteLine("---------------------------------------------------------");
 
-                        var closestLcsList = leftShiftedResult.finalMatrix;
-                        var mergedMatrix = MergeMatrices(closestLcsList, downMatrix);
+                        var mergedMatrix = MergeMatrices(leftShiftedResult.finalMatrix, downMatrix);
                         PrintMatrix(mergedMatrix);
                         Console.WriteLine("-----------------------------------------------------");
                         VerifyDownstreamPanel(mergedMatrix);
@@ -1619,8 +1613,7 @@ namespace Braroro.Calvavia.TC.LCSEngine.Services
                                  m.ImgTag == LaneTag.LC_YELLOW_RIGHT_ARROW)))
                     {
                         RemovePanelFromMatrix(downMatrix, _downPanel);
-                        var closestLcsList = MergeMatrices(leftShiftedResult.finalMatrix, downMatrix);
-                        return closestLcsList;
+                        return MergeMatrices(leftShiftedResult.finalMatrix, downMatrix);
                     }
 
                     return downMatrix;
@@ -1649,10 +1642,10 @@ namespace Braroro.Calvavia.TC.LCSEngine.Services
             }
         }
 
-        public Braroro.Elvovia.TC.Libs.DataLayer.LCSEngine.SetScenarioResultDto SetScenario(
+        public SetScenarioResultDto SetScenario(
             List<(string, Panel, List<Module>)> mergedMatrix, int? prevScenarioId, int streetId)
         {
-            Braroro.Elvovia.TC.Libs.DataLayer.LCSEngine.SetScenarioResultDto res;
+            SetScenarioResultDto res;
             lock (corridorLocksRepository.GetCorridorLock(streetId))
             {
                 var panelList = new List<int>();
