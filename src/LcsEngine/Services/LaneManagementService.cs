@@ -1336,7 +1336,7 @@ namespace Braroro.Calvavia.TC.LCSEngine.Services
 
             foreach (var corridor in corridors)
             {
-                var _downPanels2 = new List<Panel>();
+                var corridorDownPanels = new List<Panel>();
                 var matrixConfig = CreateMatrixFromConfig(corridor);
                 var matrixCurrent = GenerateMatrixFromCurrentScenario(corridor);
                 var matrixCurrentClone = matrixCurrent.Clone();
@@ -1346,16 +1346,16 @@ namespace Braroro.Calvavia.TC.LCSEngine.Services
                     var isPanelAvailable = panelAvailabilityProvider.PanelAvailableStatus(panelGuid);
                     panelObject.LastStatus = isPanelAvailable.DiagnosticStatus;
                     if(!isPanelAvailable.IsPanelAvailable)
-                        _downPanels2.Add(panelObject);
+                        corridorDownPanels.Add(panelObject);
                 }
 
-                var _downPanel = _downPanels2.FirstOrDefault();
+                var _downPanel = corridorDownPanels.FirstOrDefault();
                 
-                _downPanels = _downPanels2;
+                _downPanels = corridorDownPanels;
                 var istId = GetScenarioId(corridor);
                 if (istId != null)
                 {
-                    if (_downPanels2.Count > 1)
+                    if (corridorDownPanels.Count > 1)
                     {
                         if (istId != null)
                         {
