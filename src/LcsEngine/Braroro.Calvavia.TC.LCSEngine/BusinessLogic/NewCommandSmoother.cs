@@ -39,11 +39,11 @@ namespace Braroro.Calvavia.TC.LCSEngine.BusinessLogic
 
             var speeds = new List<int?>();
 
-            var panelsOld =
+            var panels =
                 lcsAgent.SelectCorridorPanels().Where(lcs => lcs.CorridorId == commands.First().CorridorId)
                     .OrderByDescending(l => l.Offset)
-                    .Where(lcs => panelAvailabilityProvider.PanelAvailableStatus(lcs.PanelGuid.ToString()).IsPanelAvailable);
-            var panels = panelsOld.ToArray();
+                    .Where(lcs => panelAvailabilityProvider.PanelAvailableStatus(lcs.PanelGuid.ToString()).IsPanelAvailable)
+                    .ToArray();
 
             foreach (var lcs in panels)
             {
@@ -62,9 +62,9 @@ namespace Braroro.Calvavia.TC.LCSEngine.BusinessLogic
             var failSafeThreshold = 100;
 
             // In un ciclo, scorriamo l'array e cerchiamo
-            for(var needSmotihing = false; !needSmotihing && failSafeIndex < failSafeThreshold; failSafeIndex++)
+            for(var isSmooth = false; !isSmooth && failSafeIndex < failSafeThreshold; failSafeIndex++)
             {
-                needSmotihing = true;
+                isSmooth = true;
 
                 for (var i = 1; i < result_speeds.Length; i++)
                 {
@@ -96,7 +96,7 @@ namespace Braroro.Calvavia.TC.LCSEngine.BusinessLogic
                                     speedOnPanelToChange + n,
                                     panelMaxSpeeds[panels[indexToRead].PanelGuid].Value
                                 );
-                                needSmotihing = false;
+                                isSmooth = false;
                             }
                         }
                     }
@@ -127,7 +127,7 @@ namespace Braroro.Calvavia.TC.LCSEngine.BusinessLogic
                         {
                             result_speeds[i - 1] = null;
                         }
-                        needSmotihing = false;
+                        isSmooth = false;
                     }
                 }
             }
