@@ -13,7 +13,7 @@ namespace Braroro.Calvavia.TC.LCSEngine.BusinessLogic
         public IsPanelAvailableResult PanelAvailableStatus(string panelGuid)
         {
             var diagnosticStatus = statusMap.DiagnosticStatus.Get(panelGuid.ToLower());
-            var dStatus = statusMap.DiagnosticStatus.Get(panelGuid.ToLower())?.Status;
+            var dStatus = diagnosticStatus?.Status;
 
             var isPanelAvailable = dStatus != null && dStatus != 2 && dStatus != 0 && dStatus != 100;
 
