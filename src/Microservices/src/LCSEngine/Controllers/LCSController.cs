@@ -312,23 +312,23 @@ namespace Braroro.Calvavia.TC.LCSEngine.Controllers
                 }
 
                 var matrix = laneManagementService.CreateMatrixFromConfig(body.streetId);
-                var mp = Newtonsoft.Json.JsonConvert.DeserializeObject<List<PanelDto>>(body.ModulesPanel).ToDictionary(mp => Int32.Parse(mp.PanelId));
+                var panelDtos = Newtonsoft.Json.JsonConvert.DeserializeObject<List<PanelDto>>(body.ModulesPanel).ToDictionary(dto => Int32.Parse(dto.PanelId));
 
                 foreach (var panel in matrix)
                 {
                     var lcs = panel.Item2;
                     var modules = panel.Item3;
-                    Dictionary<int, Module> mm = null;
+                    Dictionary<int, Module> moduleDtos = null;
 
-                    if(mp.ContainsKey(lcs.Lcs.Id))   mm = mp[lcs.Lcs.Id].Modules.ToDictionary(mp => Int32.Parse(mp.ModuleId));
+                    if(panelDtos.ContainsKey(lcs.Lcs.Id))   moduleDtos = panelDtos[lcs.Lcs.Id].Modules.ToDictionary(dto => Int32.Parse(dto.ModuleId));
 
-                    if (mm != null)
+                    if (moduleDtos != null)
                     {
                         foreach (var m in modules)
                         {
-                            if (mm.TryGetValue(Int32.Parse(m.ModuleId), out var mmm))
+                            if (moduleDtos.TryGetValue(Int32.Parse(m.ModuleId), out var moduleDto))
                             {
-                                m.ImgTag = mmm.ImgTag;
+                                m.ImgTag = moduleDto.ImgTag;
                             }
                         }
                     }
