@@ -116,15 +116,15 @@ namespace Braroro.Calvavia.TC.LCSEngine.BusinessLogic
 
                         if (maxSpeedRow != null)
                         {
-                            var onlyDev = matrix.ElementAtOrDefault(i + 1).Item2;
+                            var beforeRow = matrix.ElementAtOrDefault(i + 1).Item2;
                             var device = new HashSet<Guid>();
-                            if (onlyDev == null)
+                            if (beforeRow == null)
                             {
                                 device = new HashSet<Guid> { row.Item2.Lcs.ArcGuid.Value };
                             }
                             else
                             {
-                                device = this.agent.GetArcsBetweenPanels(onlyDev.Lcs.Id, row.Item2.Lcs.Id);
+                                device = this.agent.GetArcsBetweenPanels(beforeRow.Lcs.Id, row.Item2.Lcs.Id);
                             }
 
                             foreach (var devId in device)
