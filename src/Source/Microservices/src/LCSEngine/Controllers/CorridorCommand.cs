@@ -53,7 +53,7 @@ namespace Braroro.Calvavia.TC.LCSEngine.Controllers
                     {
                         new CommandParameter("SPEED", this.Speed.ToString())
                     }
-                }; ;
+                };
             }
         }
     }

@@ -38,7 +38,7 @@ namespace Braroro.Calvavia.TC.LCSEngine.Dto.LaneManagement
 
         public int? SpeedLimit
         {
-            get { return !IsSpeedLimit ? null : (int?) int.Parse(ImgTag.Replace("LIMIT_", "")); }
+            get { return !IsSpeedLimit ? null : int.Parse(ImgTag.Replace("LIMIT_", "")); }
         }
 
 
