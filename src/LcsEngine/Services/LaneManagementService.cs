@@ -1494,8 +1494,7 @@ namespace Braroro.Calvavia.TC.LCSEngine.Services
                     if (FaultManagementTask.ScenarioMatrixCaseZeroStorage.Count != 1)
                         continue;
 
-                    var streetId = corridor;
-                    var matrix = GenerateMatrixFromCurrentScenario(streetId);
+                    var matrix = GenerateMatrixFromCurrentScenario(corridor);
 
                     var panelUp = FaultManagementTask.ScenarioMatrixCaseZeroStorage.FirstOrDefault();
 
