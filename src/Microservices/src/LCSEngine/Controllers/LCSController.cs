@@ -123,7 +123,7 @@ namespace Braroro.Calvavia.TC.LCSEngine.Controllers
                 Logger.Debug($"Received command {JsonSerializer.Serialize(commandActivationsContainer.CommandActivations[0])}");
 
                 if (!int.TryParse(commandActivationsContainer.CommandActivations[0].CommandParameters?.FirstOrDefault(p => p.Parameter.Equals("SPEED"))?.Value, out var speed))
-                    return Problem($"No numeric SPEED parameter in the command");
+                    return Problem("No numeric SPEED parameter in the command");
 
                 corridorCommandRepository.Add(new CorridorCommand
                 {
